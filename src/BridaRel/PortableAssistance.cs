@@ -22,7 +22,7 @@ namespace BridaRel
         static extern bool SetProcessDPIAware();
 
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             // SystemDefault lets the operating system choose the TLS versions.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
@@ -44,7 +44,7 @@ namespace BridaRel
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new PortableForm());
+            Application.Run(args.Length > 0 ? new PortableForm(args[0]) : new PortableForm());
         }
     }
 
@@ -150,7 +150,7 @@ namespace BridaRel
         readonly Label historyGuest;
 
         public PortableForm()
-            : this("https://remote-assist.example/")
+            : this(ServiceAddress.Default)
         {
         }
 
@@ -278,7 +278,7 @@ namespace BridaRel
         void ShowEndpoint()
         {
             Uri uri = new Uri(endpoint);
-            rail.Server = uri.IsLoopback ? "Servidor local" : uri.Authority;
+            rail.Server = uri.IsLoopback ? "Servidor local · " + uri.Authority : uri.Authority;
         }
 
         void Configure()
