@@ -343,6 +343,8 @@ namespace BridaRel
             }
             catch (Exception) { }
             readyToClose = true;
+            // Mono ignores Close on a disabled form, so the form is enabled again for the final close.
+            Enabled = true;
             // Close is posted rather than called directly, so it runs after this handler has
             // returned from its awaits.
             BeginInvoke(new Action(Close));

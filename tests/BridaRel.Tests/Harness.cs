@@ -117,6 +117,12 @@ namespace BridaRel.Tests
             if (button != null) button.PerformClick(); else box.Close();
         }
 
+        public static Button Button(Control root, string text)
+        {
+            return root.Controls.OfType<Button>().FirstOrDefault(b => b.Text == text)
+                ?? root.Controls.Cast<Control>().Select(c => Button(c, text)).FirstOrDefault(b => b != null);
+        }
+
         public static void ClickAt(Control control, MouseButtons button, int x, int y)
         {
             typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
