@@ -104,18 +104,27 @@ namespace BridaRel.Tests
                     // reaches the account's limit of three.
                     string other = (await service.Login(Service.Luis, Service.LuisKey))[0];
                     await service.Call("POST", "v1/requests", new { receiverId = (await service.Receiver())[0], membershipId = "m-luis-sur" }, other);
-                    string first = (await service.Receiver())[0];
-                    foreach (string code in new[] { first, (await service.Receiver())[0], (await service.Receiver())[0] })
+                    string first = (await service.Receiver())[0], third = (await service.Receiver())[0];
+                    foreach (string code in new[] { first, (await service.Receiver())[0], third })
                     {
                         box.Text = code;
                         request.PerformClick();
                         await Gui.Until(() => request.Enabled, "the request");
                     }
                     Assert.Equal("La cuenta ya tiene tres conexiones abiertas. Cierra una y vuelve a intentarlo.", status.Text);
+                    // Once the other device lets its session go, this one holds three viewers and
+                    // refuses a fourth itself.
+                    string held = Wire.Str(Wire.Rows(await service.Call("GET", "v1/remote-sessions", null, other), "remoteSessions").Single(r => Wire.Str(r, "deviceName") == "Otro PC"), "sessionId");
+                    await service.Call("DELETE", "v1/remote-sessions/" + held, null, other);
+                    request.PerformClick();
+                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Count() == 3, "the third viewer");
+                    box.Text = (await service.Receiver())[0];
+                    request.PerformClick();
+                    Assert.Equal("Este visor ya tiene tres solicitudes o conexiones. Cierra una para solicitar otro equipo.", status.Text);
                     // Asking again for an open viewer brings it forward instead of opening another.
                     box.Text = first;
                     request.PerformClick();
-                    Assert.Equal(2, Application.OpenForms.OfType<DesktopWindow>().Count());
+                    Assert.Equal(3, Application.OpenForms.OfType<DesktopWindow>().Count());
                 });
         }
     }

@@ -155,6 +155,33 @@ namespace BridaRel.Tests
         }
 
         [Fact]
+        public void TheMonitorTheOperatorChoosesReachesTheReceiver()
+        {
+            using (var service = new Service())
+                Gui.Run(async () => {
+                    var page = new OperatorPage(() => service.Url);
+                    Gui.Host(page);
+                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
+                    string[] receiver = await service.Receiver();
+                    Gui.Find<TextBox>(page, "OperatorReceiverId").Text = receiver[0];
+                    Gui.Find<Button>(page, "RequestAccess").PerformClick();
+                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Any(), "the viewer");
+                    var request = await service.Call("GET", "v1/receiver", null, receiver[1]);
+                    var session = await service.Call("POST", "v1/receiver/answer", new { requestId = Wire.Str(request, "requestId"), approved = true, controlAllowed = false }, receiver[1]);
+                    string jpeg;
+                    using (var image = new Bitmap(8, 6))
+                    using (var stream = new MemoryStream()) { image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg); jpeg = Convert.ToBase64String(stream.ToArray()); }
+                    await service.Call("POST", "v1/receiver/frame", new { sessionId = Wire.Str(session, "sessionId"), jpeg, monitors = new[] { "Izquierdo", "Derecho" }, monitorIndex = 0 }, receiver[1]);
+                    var chooser = Gui.Find<ComboBox>(Application.OpenForms.OfType<DesktopWindow>().Single(), "ViewerMonitor");
+                    await Gui.Until(() => chooser.Items.Count == 2 && chooser.Enabled, "the monitor list");
+                    chooser.SelectedIndex = 1;
+                    typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(chooser, new object[] { EventArgs.Empty });
+                    for (int tries = 0; tries < 50 && !Equals(1, (await service.Call("GET", "v1/receiver", null, receiver[1]))["monitorIndex"]); tries++) await Task.Delay(100);
+                    Assert.Equal(1, (await service.Call("GET", "v1/receiver", null, receiver[1]))["monitorIndex"]);
+                });
+        }
+
+        [Fact]
         public void ClosingTheMainWindowSignsOutAndReleasesTheSession()
         {
             using (var service = new Service())
