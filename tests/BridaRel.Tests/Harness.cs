@@ -153,6 +153,25 @@ namespace BridaRel.Tests
         }
     }
 
+    static class Sessions
+    {
+        /// <summary>
+        /// The operator asks for a receiver registered straight on the service, which accepts
+        /// view only; the viewer once the session is active.
+        /// </summary>
+        public static async Task<DesktopWindow> Accepted(Control root, Service service, string[] receiver)
+        {
+            Gui.Find<TextBox>(root, "OperatorReceiverId").Text = receiver[0];
+            Gui.Find<Button>(root, "RequestAccess").PerformClick();
+            Func<DesktopWindow> viewer = () => Application.OpenForms.OfType<DesktopWindow>().LastOrDefault(w => !w.Ended && w.ReceiverId == receiver[0]);
+            await Gui.Until(() => viewer() != null, "the viewer");
+            var request = await service.Call("GET", "v1/receiver", null, receiver[1]);
+            await service.Call("POST", "v1/receiver/answer", new { requestId = Wire.Str(request, "requestId"), approved = true, controlAllowed = false }, receiver[1]);
+            await Gui.Until(() => viewer().SessionId != null, "the session");
+            return viewer();
+        }
+    }
+
     /// <summary>The real desktop of the Xvfb screen, with the clicks it is asked to apply kept.</summary>
     sealed class RecordingDesktop : IReceiverDesktop
     {

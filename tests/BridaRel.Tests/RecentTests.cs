@@ -21,13 +21,7 @@ namespace BridaRel.Tests
                     await Gui.SignIn(page, Service.Ana, Service.AnaKey);
                     string[] receiver = await service.Receiver();
                     var box = Gui.Find<TextBox>(form, "OperatorReceiverId");
-                    box.Text = receiver[0];
-                    Gui.Find<Button>(form, "RequestAccess").PerformClick();
-                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Any(), "the viewer");
-                    var request = await service.Call("GET", "v1/receiver", null, receiver[1]);
-                    await service.Call("POST", "v1/receiver/answer", new { requestId = Wire.Str(request, "requestId"), approved = true, controlAllowed = false }, receiver[1]);
-                    var viewer = Application.OpenForms.OfType<DesktopWindow>().Single();
-                    await Gui.Until(() => viewer.SessionId != null, "the session");
+                    var viewer = await Sessions.Accepted(form, service, receiver);
                     string stable = viewer.StableReceiverId;
                     viewer.Close();
                     Gui.Find<Button>(form, "NavRecent").PerformClick();

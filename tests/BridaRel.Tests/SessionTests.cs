@@ -163,16 +163,12 @@ namespace BridaRel.Tests
                     Gui.Host(page);
                     await Gui.SignIn(page, Service.Ana, Service.AnaKey);
                     string[] receiver = await service.Receiver();
-                    Gui.Find<TextBox>(page, "OperatorReceiverId").Text = receiver[0];
-                    Gui.Find<Button>(page, "RequestAccess").PerformClick();
-                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Any(), "the viewer");
-                    var request = await service.Call("GET", "v1/receiver", null, receiver[1]);
-                    var session = await service.Call("POST", "v1/receiver/answer", new { requestId = Wire.Str(request, "requestId"), approved = true, controlAllowed = false }, receiver[1]);
+                    var viewer = await Sessions.Accepted(page, service, receiver);
                     string jpeg;
                     using (var image = new Bitmap(8, 6))
                     using (var stream = new MemoryStream()) { image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg); jpeg = Convert.ToBase64String(stream.ToArray()); }
-                    await service.Call("POST", "v1/receiver/frame", new { sessionId = Wire.Str(session, "sessionId"), jpeg, monitors = new[] { "Izquierdo", "Derecho" }, monitorIndex = 0 }, receiver[1]);
-                    var chooser = Gui.Find<ComboBox>(Application.OpenForms.OfType<DesktopWindow>().Single(), "ViewerMonitor");
+                    await service.Call("POST", "v1/receiver/frame", new { sessionId = viewer.SessionId, jpeg, monitors = new[] { "Izquierdo", "Derecho" }, monitorIndex = 0 }, receiver[1]);
+                    var chooser = Gui.Find<ComboBox>(viewer, "ViewerMonitor");
                     await Gui.Until(() => chooser.Items.Count == 2 && chooser.Enabled, "the monitor list");
                     chooser.SelectedIndex = 1;
                     typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(chooser, new object[] { EventArgs.Empty });
@@ -190,13 +186,7 @@ namespace BridaRel.Tests
                     form.Show();
                     var page = Gui.Find<OperatorPage>(form, "OperatorPage");
                     await Gui.SignIn(page, Service.Ana, Service.AnaKey);
-                    string[] receiver = await service.Receiver();
-                    Gui.Find<TextBox>(form, "OperatorReceiverId").Text = receiver[0];
-                    Gui.Find<Button>(form, "RequestAccess").PerformClick();
-                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Any(), "the viewer");
-                    var request = await service.Call("GET", "v1/receiver", null, receiver[1]);
-                    await service.Call("POST", "v1/receiver/answer", new { requestId = Wire.Str(request, "requestId"), approved = true, controlAllowed = false }, receiver[1]);
-                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Single().SessionId != null, "the session");
+                    await Sessions.Accepted(form, service, await service.Receiver());
                     string other = (await service.Login(Service.Ana, Service.AnaKey))[0];
                     var watch = System.Diagnostics.Stopwatch.StartNew();
                     form.Close();
