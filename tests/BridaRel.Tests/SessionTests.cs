@@ -114,7 +114,7 @@ namespace BridaRel.Tests
         }
 
         [Fact]
-        public void ExchangeCopiesTextOnTheReceiverAndSavesAFileOnlyUnderANewName()
+        public void ExchangeCopiesTextAndAnImageOnTheReceiverAndSavesAFileOnlyUnderANewName()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -140,6 +140,14 @@ namespace BridaRel.Tests
                     Gui.Find<Button>(receiverSide, "ExchangeAccept").PerformClick();
                     await Gui.Until(() => Gui.Find<Label>(receiverSide, "ExchangeStatus").Text == "Texto copiado al portapapeles.", "the copy");
                     Assert.Equal("Hola, técnico ✓", Clipboard.GetText());
+                    using (var picture = new Bitmap(40, 30)) picture.Save(Path.Combine(folder, "foto.png"), System.Drawing.Imaging.ImageFormat.Png);
+                    Environment.SetEnvironmentVariable("GALNELIX_CLIPBOARD_PNG", Path.Combine(folder, "foto.png"));
+                    Gui.Find<Button>(operatorSide, "ExchangeSendText").PerformClick();
+                    await Gui.Until(() => Gui.Find<Label>(receiverSide, "ExchangeInbox").Text.StartsWith("Imagen PNG"), "the image offer");
+                    Environment.SetEnvironmentVariable("GALNELIX_CLIPBOARD_PNG", null);
+                    Gui.Find<Button>(receiverSide, "ExchangeAccept").PerformClick();
+                    await Gui.Until(() => Gui.Find<Label>(receiverSide, "ExchangeStatus").Text.Length > 0, "the image copy");
+                    Assert.Equal("Imagen copiada al portapapeles.", Gui.Find<Label>(receiverSide, "ExchangeStatus").Text);
                     Environment.SetEnvironmentVariable("GALNELIX_CLIPBOARD_FILE", Path.Combine(folder, "informe.txt"));
                     for (int round = 0; round < 2; round++)
                     {
