@@ -54,7 +54,8 @@ namespace BridaRel
 
         public void RefreshDevices()
         {
-            string keep = Selected() == null ? null : Selected().StableId;
+            RecentDevice current = Selected();
+            string keep = current == null ? null : current.StableId;
             try { devices = server == null ? new List<RecentDevice>() : RecentDevices.List(server, account); }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is CryptographicException)
             { devices = new List<RecentDevice>(); empty.Text = "No se pudo leer el historial de equipos de este PC."; ShowRows(keep); return; }
