@@ -35,9 +35,7 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var page = new OperatorPage(() => service.Url);
-                    Gui.Host(page);
-                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
+                    var page = await Gui.Operator(service, Service.Ana, Service.AnaKey);
                     string other = (await service.Login(Service.Ana, Service.AnaKey))[0];
                     Gui.Find<TextBox>(page, "OperatorReceiverId").Text = (await service.Receiver())[0];
                     Gui.Find<Button>(page, "RequestAccess").PerformClick();
@@ -56,9 +54,7 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var page = new OperatorPage(() => service.Url);
-                    Gui.Host(page);
-                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
+                    var page = await Gui.Operator(service, Service.Ana, Service.AnaKey);
                     string other = (await service.Login(Service.Ana, Service.AnaKey))[0];
                     await service.Call("POST", "v1/requests", new { receiverId = (await service.Receiver())[0], membershipId = "m-ana-norte" }, other);
                     Gui.Find<Button>(Gui.Account(page), "ShowAccountUsage").PerformClick();
@@ -87,9 +83,7 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var page = new OperatorPage(() => service.Url);
-                    Gui.Host(page);
-                    await Gui.SignIn(page, Service.Luis, Service.LuisKey);
+                    var page = await Gui.Operator(service, Service.Luis, Service.LuisKey);
                     var box = Gui.Find<TextBox>(page, "OperatorReceiverId");
                     var status = Gui.Find<Label>(page, "OperatorStatus");
                     var request = Gui.Find<Button>(page, "RequestAccess");

@@ -143,6 +143,24 @@ namespace BridaRel.Tests
             return Open("OperatorAccount");
         }
 
+        /// <summary>An operator page on a form of its own, signed in.</summary>
+        public static async Task<OperatorPage> Operator(Service service, string email, string key)
+        {
+            var page = new OperatorPage(() => service.Url);
+            Host(page);
+            await SignIn(page, email, key);
+            return page;
+        }
+
+        /// <summary>The program's window on the service, shown, with ana signed in.</summary>
+        public static async Task<PortableForm> Window(Service service)
+        {
+            var form = new PortableForm(service.Url);
+            form.Show();
+            await SignIn(Find<OperatorPage>(form, "OperatorPage"), Service.Ana, Service.AnaKey);
+            return form;
+        }
+
         public static async Task SignIn(OperatorPage page, string email, string key)
         {
             Form dialog = Account(page);

@@ -15,10 +15,8 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var form = new PortableForm(service.Url);
-                    form.Show();
+                    var form = await Gui.Window(service);
                     var page = Gui.Find<OperatorPage>(form, "OperatorPage");
-                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
                     string[] receiver = await service.Receiver();
                     var box = Gui.Find<TextBox>(form, "OperatorReceiverId");
                     var viewer = await Sessions.Accepted(form, service, receiver);

@@ -23,9 +23,7 @@ namespace BridaRel.Tests
             var sides = new Sides { Service = service };
             sides.Receiver = new ReceiverPage(() => service.Url, sides.Desktop);
             Gui.Host(sides.Receiver);
-            sides.Operator = new OperatorPage(() => service.Url);
-            Gui.Host(sides.Operator);
-            await Gui.SignIn(sides.Operator, Service.Ana, Service.AnaKey);
+            sides.Operator = await Gui.Operator(service, Service.Ana, Service.AnaKey);
             return sides;
         }
 
@@ -167,9 +165,7 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var page = new OperatorPage(() => service.Url);
-                    Gui.Host(page);
-                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
+                    var page = await Gui.Operator(service, Service.Ana, Service.AnaKey);
                     string[] receiver = await service.Receiver();
                     var viewer = await Sessions.Accepted(page, service, receiver);
                     string jpeg;
@@ -190,10 +186,7 @@ namespace BridaRel.Tests
         {
             using (var service = new Service())
                 Gui.Run(async () => {
-                    var form = new PortableForm(service.Url);
-                    form.Show();
-                    var page = Gui.Find<OperatorPage>(form, "OperatorPage");
-                    await Gui.SignIn(page, Service.Ana, Service.AnaKey);
+                    var form = await Gui.Window(service);
                     await Sessions.Accepted(form, service, await service.Receiver());
                     string other = (await service.Login(Service.Ana, Service.AnaKey))[0];
                     var watch = System.Diagnostics.Stopwatch.StartNew();
