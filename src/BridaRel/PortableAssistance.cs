@@ -278,7 +278,7 @@ namespace BridaRel
         void ShowEndpoint()
         {
             Uri uri = new Uri(endpoint);
-            rail.Server = uri.Authority;
+            rail.Server = uri.IsLoopback ? "Servidor local" : uri.Authority;
         }
 
         void Configure()

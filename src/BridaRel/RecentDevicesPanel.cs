@@ -43,7 +43,11 @@ namespace BridaRel
 
         private RecentDevice Selected() { return list.SelectedItems.Count == 1 ? (RecentDevice)list.SelectedItems[0].Tag : null; }
 
-        private void Buttons() { use.Enabled = rename.Enabled = name.Enabled = Selected() != null; }
+        private void Buttons()
+        {
+            use.Enabled = rename.Enabled = name.Enabled = Selected() != null;
+            if (!name.Enabled) name.Clear();
+        }
 
         /// <summary>SetAccount(null, null) empties the list.</summary>
         public void SetAccount(string server, string account)

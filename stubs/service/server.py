@@ -96,6 +96,7 @@ class Service:
         self.login_tokens = {}  # deviceToken -> login (live or expired)
         self.receivers = {}     # receiverToken -> registration
         self.stable_ids = {}    # receiverKey -> stable id, kept across registrations
+        self.codes = {}         # receiverKey -> its last temporary code, kept across registrations
         self.requests = {}      # requestId -> request, which is also the session record
         self.sessions = {}      # sessionId -> the same request
 
@@ -203,10 +204,12 @@ class Service:
     def register(self, ctx):
         key = text(ctx.body, 'receiverKey', 1024)
         for old in [r for r in self.receivers.values() if r['key'] == key]: self.drop_receiver(old)
-        used = {r['receiverId'] for r in self.receivers.values()}
-        receiver_id = None
+        # A key keeps its code; a new one is never a code that another key holds.
+        used = {code for other, code in self.codes.items() if other != key}
+        receiver_id = self.codes.get(key)
         while receiver_id is None or receiver_id in used:
             receiver_id = '-'.join(secrets.token_hex(2).upper() for _ in range(3))
+        self.codes[key] = receiver_id
         receiver = {'token': secrets.token_urlsafe(32), 'receiverId': receiver_id, 'key': key,
                     'stableId': self.stable_ids.setdefault(key, new_id()),
                     'monitors': None, 'current': None}

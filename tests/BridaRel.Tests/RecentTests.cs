@@ -11,37 +11,51 @@ namespace BridaRel.Tests
     public class RecentTests
     {
         [Fact]
-        public void AcceptedDevicesAreListedPerAccountCanBeNamedAndChosenAgain()
+        public void AcceptedDevicesAreListedPerAccountCanBeNamedAndReachTheSameReceiverAgain()
         {
             using (var service = new Service())
                 Gui.Run(async () => {
+                    // The window assists itself: its own receiver activates and answers.
                     var form = await Gui.Window(service);
                     var page = Gui.Find<OperatorPage>(form, "OperatorPage");
-                    string[] receiver = await service.Receiver();
                     var box = Gui.Find<TextBox>(form, "OperatorReceiverId");
-                    var viewer = await Sessions.Accepted(form, service, receiver);
+                    var id = Gui.Find<TextBox>(form, "receiverId");
+                    var who = Gui.Find<Label>(form, "requestedBy");
+                    Gui.Find<Button>(form, "NavReceive").PerformClick();
+                    Gui.Find<Button>(form, "startReceiver").PerformClick();
+                    await Gui.Until(() => id.TextLength > 0, "the ID");
+                    string code = id.Text;
+                    Gui.Find<Button>(form, "NavAssist").PerformClick();
+                    box.Text = code;
+                    Gui.Find<Button>(form, "RequestAccess").PerformClick();
+                    await Gui.Until(() => who.Text == Service.Ana + " · Clínica Norte", "the request");
+                    var viewer = Application.OpenForms.OfType<DesktopWindow>().Single();
+                    Gui.Find<Button>(form, "NavReceive").PerformClick();
+                    Gui.Find<Button>(form, "approveView").PerformClick();
+                    await Gui.Until(() => viewer.SessionId != null, "the session");
                     string stable = viewer.StableReceiverId;
                     viewer.Close();
+                    await Gui.Until(() => id.TextLength == 0, "the end of the session");
+                    Gui.Find<Button>(form, "startReceiver").PerformClick();
+                    await Gui.Until(() => id.TextLength > 0, "the ID again");
+                    Assert.Equal(code, id.Text);
                     Gui.Find<Button>(form, "NavRecent").PerformClick();
                     var list = Gui.Find<ListView>(form, "RecentDeviceList");
-                    Assert.Equal(receiver[0], list.Items.Cast<ListViewItem>().Single().Text);
+                    Assert.Equal(code, list.Items.Cast<ListViewItem>().Single().Text);
                     list.Items[0].Selected = true;
-                    Gui.Find<Button>(form, "UseRecentDevice").PerformClick();
-                    Assert.True(page.Visible);
-                    Assert.Equal(receiver[0], box.Text);
                     int renamed = 0;
                     page.RecentPanel.DeviceNamesChanged += () => renamed++;
-                    Gui.Find<Button>(form, "NavRecent").PerformClick();
-                    Gui.Find<TextBox>(form, "RecentDeviceName").Text = "Caja 2";
+                    var name = Gui.Find<TextBox>(form, "RecentDeviceName");
+                    name.Text = "Caja 2";
                     Gui.Find<Button>(form, "RenameRecentDevice").PerformClick();
                     Assert.Equal(1, renamed);
-                    Assert.Equal("Caja 2", box.Text);
                     Assert.Equal("Caja 2", list.Items[0].Text);
-                    Gui.Find<Button>(form, "NavAssist").PerformClick();
+                    Gui.Find<Button>(form, "UseRecentDevice").PerformClick();
+                    Assert.True(page.Visible);
+                    Assert.Equal("Caja 2", box.Text);
                     Gui.Find<Button>(form, "RequestAccess").PerformClick();
-                    await Gui.Until(() => Application.OpenForms.OfType<DesktopWindow>().Any(w => w != viewer), "the new viewer");
+                    await Gui.Until(() => who.Text == Service.Ana + " · Clínica Norte", "the request to the same receiver");
                     Assert.Equal(stable, Application.OpenForms.OfType<DesktopWindow>().Single(w => w != viewer).StableReceiverId);
-                    Assert.Equal("requested", Wire.Str(await service.Call("GET", "v1/receiver", null, receiver[1]), "state"));
                     Gui.Find<Button>(Gui.Account(page), "SignOut").PerformClick();
                     await Gui.Until(() => !page.IsSignedIn && Gui.Find<Button>(Gui.Account(page), "SignIn").Enabled, "the sign-out");
                     Gui.Find<Button>(form, "NavRecent").PerformClick();
@@ -49,6 +63,7 @@ namespace BridaRel.Tests
                     await Gui.SignIn(page, Service.Luis, Service.LuisKey);
                     Assert.True(page.RecentPanel.Visible);
                     Assert.Empty(list.Items);
+                    Assert.Equal("", name.Text);
                 });
         }
 

@@ -22,7 +22,7 @@ namespace BridaRel.Tests
                 form.Show();
                 await Task.Yield();
                 Assert.True(Gui.Find<Button>(form, "NavServer").Visible);
-                Assert.Equal("127.0.0.1:5999", RailServer(form));
+                Assert.Equal("Servidor local", RailServer(form));
                 var layout = Gui.Find<TableLayoutPanel>(form, "ShellLayout");
                 float wide = layout.ColumnStyles[0].Width;
                 form.Width = 600;
@@ -41,7 +41,7 @@ namespace BridaRel.Tests
                     Task driver = Configure(service.Url);
                     Gui.Find<Button>(form, "NavServer").PerformClick();
                     await driver;
-                    Assert.Equal(new System.Uri(service.Url).Authority, RailServer(form));
+                    Assert.Equal("Servidor local", RailServer(form));
                     Gui.Find<Button>(form, "NavReceive").PerformClick();
                     Gui.Find<Button>(form, "startReceiver").PerformClick();
                     await Gui.Until(() => Gui.Find<TextBox>(form, "receiverId").TextLength > 0, "an ID from the new server");
@@ -59,7 +59,6 @@ namespace BridaRel.Tests
             apply.PerformClick();
             await closed;
             Assert.True(dialog.Visible);
-            Assert.Equal("127.0.0.1:9", RailServer((Form)dialog.Owner));
             address.Text = good;
             apply.PerformClick();
         }
