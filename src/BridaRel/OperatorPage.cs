@@ -441,7 +441,7 @@ namespace BridaRel {
             }
             // Only validation and data-format messages are shown as they are. Any other exception
             // gets a generic connection message.
-            return ex is ArgumentException || ex is IOException ? ex.Message : "No se pudo completar la operación. Comprueba la dirección del servidor y la conexión.";
+            return ex is ArgumentException || ex is IOException || ex is InvalidDataException ? ex.Message : "No se pudo completar la operación. Comprueba la dirección del servidor y la conexión.";
         }
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string text);

@@ -35,7 +35,8 @@ namespace BridaRel
             if (!File.Exists(path)) return new List<RecentDevice>();
             byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
             try { return new JavaScriptSerializer().Deserialize<List<RecentDevice>>(Encoding.UTF8.GetString(plain)) ?? new List<RecentDevice>(); }
-            catch (ArgumentException) { throw new InvalidDataException("El historial de equipos no es válido."); }
+            // A content that is not a device list is an unreadable history, which its callers handle as an IOException.
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidCastException || ex is FormatException) { throw new IOException("El historial de equipos no es válido.", ex); }
         }
 
         static void Save(List<RecentDevice> devices)

@@ -83,6 +83,11 @@ namespace BridaRel.Tests
                 restarted.RefreshDevices();
                 Assert.Equal("No se pudo leer el historial de equipos de este PC.", Gui.Find<Label>(restarted, "RecentDevicesEmpty").Text);
                 File.Delete(file);
+                restarted.RefreshDevices();
+                File.WriteAllBytes(file, ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes("no es una lista"), null, DataProtectionScope.CurrentUser));
+                restarted.RefreshDevices();
+                Assert.Equal("No se pudo leer el historial de equipos de este PC.", Gui.Find<Label>(restarted, "RecentDevicesEmpty").Text);
+                File.Delete(file);
                 return Task.FromResult(0);
             });
         }

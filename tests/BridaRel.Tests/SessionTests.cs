@@ -161,16 +161,21 @@ namespace BridaRel.Tests
         }
 
         [Fact]
-        public void TheMonitorTheOperatorChoosesReachesTheReceiver()
+        public void ABadFrameIsNamedAndTheMonitorTheOperatorChoosesReachesTheReceiver()
         {
             using (var service = new Service())
                 Gui.Run(async () => {
                     var page = await Gui.Operator(service, Service.Ana, Service.AnaKey);
                     string[] receiver = await service.Receiver();
                     var viewer = await Sessions.Accepted(page, service, receiver);
-                    string jpeg;
+                    string jpeg, png;
                     using (var image = new Bitmap(8, 6))
-                    using (var stream = new MemoryStream()) { image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg); jpeg = Convert.ToBase64String(stream.ToArray()); }
+                    using (var stream = new MemoryStream()) {
+                        image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg); jpeg = Convert.ToBase64String(stream.ToArray());
+                        stream.SetLength(0); image.Save(stream, System.Drawing.Imaging.ImageFormat.Png); png = Convert.ToBase64String(stream.ToArray());
+                    }
+                    await service.Call("POST", "v1/receiver/frame", new { sessionId = viewer.SessionId, jpeg = png, monitors = new[] { "Izquierdo" }, monitorIndex = 0 }, receiver[1]);
+                    await Gui.Until(() => Gui.Find<Label>(viewer, "ViewerStatus").Text == "La imagen recibida no es un JPEG.", "the bad frame named");
                     await service.Call("POST", "v1/receiver/frame", new { sessionId = viewer.SessionId, jpeg, monitors = new[] { "Izquierdo", "Derecho" }, monitorIndex = 0 }, receiver[1]);
                     var chooser = Gui.Find<ComboBox>(viewer, "ViewerMonitor");
                     await Gui.Until(() => chooser.Items.Count == 2 && chooser.Enabled, "the monitor list");
