@@ -368,7 +368,8 @@ namespace BridaRel
                     await Task.Delay(value == "active" ? 300 : 600, token);
                 }
             }
-            catch (OperationCanceledException) { message = "Recepción detenida."; }
+            // Only this run's own stop is a plain stop; a request that timed out is a failure with its reason.
+            catch (OperationCanceledException) when (current.Cancel.IsCancellationRequested) { message = "Recepción detenida."; }
             catch (Exception error) { message = "Recepción detenida. " + Display(error.Message); }
             try
             {

@@ -44,6 +44,16 @@ namespace BridaRel.Tests
                     Gui.Find<Button>(page, "stopReceiver").PerformClick();
                     await Gui.Until(() => id.TextLength == 0, "the stop");
                     Assert.Equal("Recepción detenida.", Gui.Find<Label>(page, "receiverStatus").Text);
+                    // A service that never answers stops reception with a reason, not as a plain stop.
+                    var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                    silent.Start();
+                    var stalled = new ReceiverPage(() => "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "/");
+                    Gui.Host(stalled);
+                    Gui.Find<Button>(stalled, "startReceiver").PerformClick();
+                    var reason = Gui.Find<Label>(stalled, "receiverStatus");
+                    await Gui.Until(() => reason.Text.StartsWith("Recepción detenida"), "the timeout");
+                    Assert.NotEqual("Recepción detenida.", reason.Text);
+                    silent.Stop();
                     string token = (await service.Login(Service.Luis, Service.LuisKey))[0];
                     // The service's error reaches the caller through Wire as its code and message.
                     var refused = await Assert.ThrowsAsync<ApiException>(() => service.Call("POST", "v1/requests", new { receiverId = code, membershipId = "m-luis-sur" }, token));
