@@ -83,6 +83,7 @@ namespace BridaRel.Tests
                 restarted.RefreshDevices();
                 Assert.Equal("No se pudo leer el historial de equipos de este PC.", Gui.Find<Label>(restarted, "RecentDevicesEmpty").Text);
                 File.Delete(file);
+                // A history that decrypts but is not a device list is handled the same way.
                 restarted.RefreshDevices();
                 File.WriteAllBytes(file, ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes("no es una lista"), null, DataProtectionScope.CurrentUser));
                 restarted.RefreshDevices();
