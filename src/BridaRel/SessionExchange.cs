@@ -192,7 +192,7 @@ internal sealed class SessionExchange : IDisposable {
             8192, true)) {
             // Checking the length before allocating caps memory at 1 MiB, which is 1,048,576
             // bytes.
-            if (stream.Length > 1048576) throw new InvalidDataException("El archivo supera el límite de 1 MiB.");
+            if (stream.Length > ExchangeOffer.FileLimit) throw new InvalidDataException("El archivo supera el límite de 1 MiB.");
             byte[] bytes = new byte[(int)stream.Length];
             int offset = 0;
             while (offset < bytes.Length) {
@@ -396,7 +396,7 @@ internal sealed class SessionExchange : IDisposable {
                 }
                 // Character count is checked first as a cheap bound; the UTF-8 byte count enforces
                 // the 32,768-byte limit.
-                if (text.Length > 32768 || ExchangeOffer.Utf8.GetByteCount(text) > 32768) {
+                if (text.Length > ExchangeOffer.TextLimit || ExchangeOffer.Utf8.GetByteCount(text) > ExchangeOffer.TextLimit) {
                     throw new InvalidDataException("El texto supera los 32 KiB permitidos.");
                 }
                 await channel.Send("text", "", ExchangeOffer.Utf8.GetBytes(text), stop);

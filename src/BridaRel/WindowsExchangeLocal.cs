@@ -93,7 +93,7 @@ namespace BridaRel {
     internal static byte[] ReadPng(IntPtr source, ulong capacity)
     {
       // Scanning stops at 1 MiB. Offset 8 skips the PNG signature, which is not itself checked.
-      int total = (int)Math.Min(capacity, 1048576UL);
+      int total = (int)Math.Min(capacity, (ulong)ExchangeOffer.FileLimit);
       int offset = 8;
       while (offset <= total - 12) {
         // Each chunk is a 4-byte big-endian length, a 4-byte type, the data, and a 4-byte CRC, so
@@ -101,7 +101,7 @@ namespace BridaRel {
         uint size = ((uint)Marshal.ReadByte(source, offset) << 24) | ((uint)Marshal.ReadByte(source, offset + 1) << 16) | ((uint)Marshal.ReadByte(source, offset + 2) << 8) | Marshal.ReadByte(source, offset + 3);
         // A chunk that would end past 1 MiB is reported as too large. One that only runs past this
         // allocation is treated as incomplete.
-        if (size > (uint)(1048576 - offset - 12)) throw new InvalidDataException("La imagen PNG supera 1 MiB.");
+        if (size > (uint)(ExchangeOffer.FileLimit - offset - 12)) throw new InvalidDataException("La imagen PNG supera 1 MiB.");
         if (size > (uint)(total - offset - 12)) break;
         // The type bytes are read as a little-endian int and compared with the IEND chunk type.
         bool iend = Marshal.ReadInt32(source, offset + 4) == 0x444e4549;
