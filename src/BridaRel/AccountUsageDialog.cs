@@ -171,10 +171,8 @@ namespace BridaRel
         {
             // Server text is shown only after control and Unicode format characters are removed,
             // and it is cut to 128 characters, so it cannot break or reorder the list layout.
-            return new string(System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Take(
-                    System.Linq.Enumerable.Where(value ?? "", c => !char.IsControl(c)
-                        && char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.Format), 128)));
+            return new string((value ?? "").Where(c => !char.IsControl(c)
+                && char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.Format).Take(128).ToArray());
         }
 
         private static string ShortId(string id)

@@ -61,7 +61,7 @@ namespace BridaRel {
         Image old = view.Image; view.Image = image; if (old != null) old.Dispose();
         // The items are rebuilt only when the monitor names change, so an unchanged list keeps its
         // selection.
-        if (!frame.Monitors.Cast<string>().SequenceEqual(monitor.Items.Cast<string>())) { monitor.Items.Clear(); monitor.Items.AddRange(frame.Monitors); }
+        if (!frame.Monitors.SequenceEqual(monitor.Items.Cast<string>())) { monitor.Items.Clear(); monitor.Items.AddRange(frame.Monitors); }
         // The selection follows the index the capture reports, which can differ from the index
         // requested.
         monitor.SelectedIndex = frame.MonitorIndex;

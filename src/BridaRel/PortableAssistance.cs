@@ -125,9 +125,8 @@ namespace BridaRel
                     // The ID is URL-safe Base64 of a 32-byte HMAC with no padding. With 32 bytes,
                     // the 44-character Base64 string loses its single '=' and leaves 43
                     // characters.
-                    string id = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(normalized)))
+                    return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(normalized)))
                         .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-                    return id;
                 }
             }
             finally { Array.Clear(key, 0, key.Length); }
@@ -140,12 +139,12 @@ namespace BridaRel
         readonly OperatorPage operatorPage;
         string endpoint;
         bool closing, readyToClose;
-        readonly BrandRail rail = null;
-        readonly Panel workspace = null;
-        readonly TableLayoutPanel layout = null;
-        readonly TableLayoutPanel pages = null;
-        readonly Label pageTitle = null;
-        readonly ProfileButton account = null;
+        readonly BrandRail rail;
+        readonly Panel workspace;
+        readonly TableLayoutPanel layout;
+        readonly TableLayoutPanel pages;
+        readonly Label pageTitle;
+        readonly ProfileButton account;
         readonly Panel history;
         readonly Label historyGuest;
 

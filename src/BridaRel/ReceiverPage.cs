@@ -441,8 +441,7 @@ namespace BridaRel
                 status.Text = current.AllowClicks ? "Compartiendo pantalla y permitiendo clics." :
                     "Compartiendo pantalla en modo de solo lectura.";
                 who.Text = current.Operator; SetAvailability("Compartiendo");
-                Action stopAction = StopFromBanner;
-                SharingBanner activeBanner = new SharingBanner(current.Operator, current.AllowClicks, stopAction, delegate {
+                SharingBanner activeBanner = new SharingBanner(current.Operator, current.AllowClicks, StopFromBanner, delegate {
                     if (current.Exchange != null) current.Exchange.Open(banner, null); });
                 banner = activeBanner;
                 current.Exchange = new SessionExchange(current.Api, current.SessionId, current.Token, true,

@@ -60,8 +60,7 @@ internal sealed class SessionExchange : IDisposable {
     }
 
     internal async Task Send(string kind, string name, byte[] bytes, CancellationToken stop) {
-        Guid guid = Guid.NewGuid();
-        ExchangeOffer local = new ExchangeOffer(guid.ToString("D"), kind, name, bytes.Length);
+        ExchangeOffer local = new ExchangeOffer(Guid.NewGuid().ToString("D"), kind, name, bytes.Length);
         // Text containing a NUL character is refused before anything is uploaded.
         if (kind == "text" && ExchangeOffer.Utf8.GetString(bytes).Contains("\0")) {
             throw new InvalidDataException("El texto contiene un carácter nulo.");
