@@ -120,11 +120,11 @@ namespace BridaRel
             {
                 // The vertical scrollbar width and 2 pixels are reserved so no horizontal
                 // scrollbar appears. The result never goes below zero.
-                var w = Math.Max(0, list.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
-                var first = w * firstPercent / 100; var second = w * secondPercent / 100;
-                // The last column takes the remainder so integer rounding leaves no gap. With w =
+                var width = Math.Max(0, list.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
+                var first = width * firstPercent / 100; var second = width * secondPercent / 100;
+                // The last column takes the remainder so integer rounding leaves no gap. With width =
                 // 500 and 45/28, the columns are 225, 140 and 135.
-                list.Columns[0].Width = first; list.Columns[1].Width = second; list.Columns[2].Width = w - first - second;
+                list.Columns[0].Width = first; list.Columns[1].Width = second; list.Columns[2].Width = width - first - second;
             };
         }
 

@@ -32,7 +32,7 @@ namespace BridaRel {
       card.Controls.Add(inner);
       TableLayoutPanel controls = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Margin = new Padding(0, 0, 0, 10), ColumnCount = 3, RowCount = 1 };
       controls.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); controls.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-      Label l = Ui.Label("Monitor", false); l.Anchor = AnchorStyles.Left; l.Margin = new Padding(0, 0, 8, 0); controls.Controls.Add(l, 0, 0);
+      Label monitorCaption = Ui.Label("Monitor", false); monitorCaption.Anchor = AnchorStyles.Left; monitorCaption.Margin = new Padding(0, 0, 8, 0); controls.Controls.Add(monitorCaption, 0, 0);
       monitor.Anchor = AnchorStyles.Left | AnchorStyles.Right; monitor.Margin = new Padding(0, 0, 12, 0); monitor.ForeColor = Ui.Ink;controls.Controls.Add(monitor, 1, 0);
       var refresh = Ui.Button("Actualizar imagen"); refresh.Anchor = AnchorStyles.Right; refresh.Margin = Padding.Empty; controls.Controls.Add(refresh, 2, 0);
       inner.Controls.Add(controls, 0, 0);

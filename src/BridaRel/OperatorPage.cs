@@ -312,10 +312,10 @@ namespace BridaRel {
             // The failure is ignored if a sign-out or a new sign-in has replaced api while the
             // heartbeat was pending. Otherwise a stale failure could sign out a newer session.
             if (failure != null && !IsDisposed && api == active) {
-                var api = failure as ApiException;
+                var rejection = failure as ApiException;
                 // Only rejections that mean the login is gone end the local session. Network
                 // errors and other statuses keep it, so the next tick can try again.
-                if (!changing && api != null && (api.StatusCode == 401 || api.StatusCode == 403 || api.StatusCode == 404 || api.Code == "resource_expired")) await SignOut();
+                if (!changing && rejection != null && (rejection.StatusCode == 401 || rejection.StatusCode == 403 || rejection.StatusCode == 404 || rejection.Code == "resource_expired")) await SignOut();
                 if (!IsDisposed) feedback.Text = Describe(failure);
             }
             renewing = false;
@@ -430,13 +430,13 @@ namespace BridaRel {
         }
 
         internal static string Describe(Exception ex) {
-            var api = ex as ApiException;
-            if (api != null) {
-                switch (api.Code) {
+            var rejection = ex as ApiException;
+            if (rejection != null) {
+                switch (rejection.Code) {
                     case "receiver_not_found": return "El receptor no está disponible. Comprueba que sigue abierto y que el ID es correcto.";
                     case "session_limit": return "La cuenta ya tiene tres conexiones abiertas. Cierra una y vuelve a intentarlo.";
                     case "not_found": case "resource_expired": return "La sesión o la solicitud ha terminado.";
-                    default: return api.Message;
+                    default: return rejection.Message;
                 }
             }
             // Only validation and data-format messages are shown as they are. Any other exception
@@ -456,11 +456,11 @@ namespace BridaRel {
                 foreach (var viewer in windows.ToArray()) viewer.Close();
                 if (api != null) {
                     Wire closing = api;
-                    var logout = closing.Call("DELETE", "v1/device-logins/" + loginId, null, deviceToken);
+                    var pendingLogout = closing.Call("DELETE", "v1/device-logins/" + loginId, null, deviceToken);
                     // Dispose cannot await, so the logout is left running. The continuation
                     // observes any fault, which avoids an unobserved-task exception, and disposes
                     // the connection when it completes.
-                    logout.ContinueWith(delegate(Task<System.Collections.Generic.Dictionary<string, object>> t) { if (t.IsFaulted) GC.KeepAlive(t.Exception); closing.Dispose(); }, TaskScheduler.Default);
+                    pendingLogout.ContinueWith(delegate(Task<System.Collections.Generic.Dictionary<string, object>> t) { if (t.IsFaulted) GC.KeepAlive(t.Exception); closing.Dispose(); }, TaskScheduler.Default);
                     api = null; deviceToken = null;
                 }
             }

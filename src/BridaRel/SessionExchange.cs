@@ -148,13 +148,13 @@ internal sealed class SessionExchange : IDisposable {
     }
 
     private static string Explain(Exception ex) {
-        ApiException api = ex as ApiException;
+        ApiException rejection = ex as ApiException;
         // exchange_busy means this side's previous offer has not yet been accepted, declined or
         // expired.
-        if (api != null && api.Code == "exchange_busy") {
+        if (rejection != null && rejection.Code == "exchange_busy") {
             return "Tu envío anterior sigue pendiente. Espera a que lo reciban o caduque.";
         }
-        if (api != null && (api.StatusCode == 404 || api.StatusCode == 410)) {
+        if (rejection != null && (rejection.StatusCode == 404 || rejection.StatusCode == 410)) {
             return "El envío o la sesión ya terminó.";
         }
         if (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException) {

@@ -137,8 +137,8 @@ namespace BridaRel {
     {
       // Overwrite prompting is off and no extension is added. The chosen name is returned exactly
       // as typed, and null means the user cancelled.
-      using (SaveFileDialog d = new SaveFileDialog { Title = "Guardar archivo recibido en un archivo nuevo", FileName = suggestedName, AddExtension = false, RestoreDirectory = true, OverwritePrompt = false })
-        return d.ShowDialog(owner) == DialogResult.OK ? d.FileName : null;
+      using (SaveFileDialog dialog = new SaveFileDialog { Title = "Guardar archivo recibido en un archivo nuevo", FileName = suggestedName, AddExtension = false, RestoreDirectory = true, OverwritePrompt = false })
+        return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.FileName : null;
     }
 
     /// <summary>
